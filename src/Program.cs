@@ -52,4 +52,17 @@ namespace DaldeRia
                 g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
         }
     }
+
+    internal static class Program
+    {
+        // 关窗口（标题栏的 ×）要先过管理员验证，没通过就不关
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            SoftwareForm form = new SoftwareForm(ClientUpdateService.Apply);
+            form.FormClosing += (object sender, FormClosingEventArgs e) => { if (!ExitGate.Confirm()) e.Cancel = true; };
+            Application.Run(form);
+        }
+    }
 }
