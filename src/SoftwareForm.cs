@@ -155,7 +155,7 @@ namespace DaldeRia
             Controls.Clear();
             for (int i = 0; i < ch.Length; i++) root.Controls.Add(ch[i]);
             Controls.Add(root);
-            float sc = 1f; try { sc = Math.Max(1f, CreateGraphics().DpiX / 96f); } catch { }
+            float sc = 1f; try { using (Graphics g = CreateGraphics()) sc = Math.Max(1f, g.DpiX / 96f); } catch { }
             if (sc > 1.05f) root.Scale(new SizeF(sc, sc));
             ClientSize = new Size((int)Math.Round(660 * sc), (int)Math.Round(352 * sc));
 
