@@ -122,7 +122,7 @@ namespace DaldeRia
             {
                 // Process-wide setting that also applies to every later request in the process.
                 ServicePointManager.SecurityProtocol =
-                    (SecurityProtocolType)(3072 | 12288);      // Tls12 | Tls13
+                    SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             }
             catch
             {
