@@ -54,10 +54,10 @@ namespace DaldeRia
 
             Panel head = new Panel { Dock = DockStyle.Top, Height = 32, BackColor = Color.FromArgb(16, 16, 16) };
             head.Cursor = Cursors.SizeAll; // 点标题栏拖动窗口
-            Label htit = new Label { Text = "软件管理", ForeColor = Color.FromArgb(234, 234, 234), Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold) };
-            int wTitA = TextRenderer.MeasureText(htit.Text, htit.Font).Width; htit.SetBounds(14, 6, wTitA + 6, 20); htit.BackColor = Color.Transparent;
-            htit.Cursor = Cursors.SizeAll; head.Controls.Add(htit);
-            Label hver = new Label { Text = "v2026.12.16.2", ForeColor = Dim, Font = new Font("Microsoft YaHei UI", 8.5f), BackColor = Color.Transparent }; hver.SetBounds(14 + wTitA + 10, 11, 200, 18); hver.Cursor = Cursors.SizeAll; head.Controls.Add(hver);
+            Label headTitle = new Label { Text = "软件管理", ForeColor = Color.FromArgb(234, 234, 234), Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold) };
+            int titleWidth = TextRenderer.MeasureText(headTitle.Text, headTitle.Font).Width; headTitle.SetBounds(14, 6, titleWidth + 6, 20); headTitle.BackColor = Color.Transparent;
+            headTitle.Cursor = Cursors.SizeAll; head.Controls.Add(headTitle);
+            Label headVersion = new Label { Text = "v2026.12.16.2", ForeColor = Dim, Font = new Font("Microsoft YaHei UI", 8.5f), BackColor = Color.Transparent }; headVersion.SetBounds(14 + titleWidth + 10, 11, 200, 18); headVersion.Cursor = Cursors.SizeAll; head.Controls.Add(headVersion);
             // 右上角关闭。
             Label headClose = new Label { Text = "×", ForeColor = Color.FromArgb(208, 208, 208), Font = new Font("Microsoft YaHei UI", 16f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, Size = new Size(32, 27), Anchor = AnchorStyles.Top | AnchorStyles.Right, Cursor = Cursors.Hand };
             headClose.SetBounds(560, 2, 32, 27);
@@ -66,7 +66,7 @@ namespace DaldeRia
             headClose.MouseLeave += delegate { headClose.ForeColor = Color.FromArgb(200, 200, 200); headClose.BackColor = Color.Transparent; };
             head.Controls.Add(headClose);
             // 无边框窗口自己拖。
-            head.MouseDown += DragForm; htit.MouseDown += DragForm;
+            head.MouseDown += DragForm; headTitle.MouseDown += DragForm;
             Controls.Add(head);
 
             Controls.Add(Head("组件", 28, 54, 300));
@@ -74,13 +74,13 @@ namespace DaldeRia
             Controls.Add(Head("状态", 440, 54, 190));
 
             // 组件表：壁纸窗口 + 曲库同步工具。更新按钮放在说明区右侧，不挤这张表。
-            Label nm1 = new Label { Text = "桌面管理工具", ForeColor = Ink, Font = new Font("Microsoft YaHei UI", 9.5f, FontStyle.Bold), Size = new Size(240, 20) };
-            nm1.SetBounds(28, 78, 240, 20); Controls.Add(nm1);
+            Label selfName = new Label { Text = "桌面管理工具", ForeColor = Ink, Font = new Font("Microsoft YaHei UI", 9.5f, FontStyle.Bold), Size = new Size(240, 20) };
+            selfName.SetBounds(28, 78, 240, 20); Controls.Add(selfName);
             lbSelfVer = Cell("2026.12.16.2", 350, 78, 90, Ink); Controls.Add(lbSelfVer);
             lbSelfState = Cell("正在检查…", 440, 78, 190, Dim); Controls.Add(lbSelfState);
 
-            Label nm2 = new Label { Text = "曲库同步工具", ForeColor = Ink, Size = new Size(240, 20) };
-            nm2.SetBounds(28, 112, 240, 20); Controls.Add(nm2);
+            Label songName = new Label { Text = "曲库同步工具", ForeColor = Ink, Size = new Size(240, 20) };
+            songName.SetBounds(28, 112, 240, 20); Controls.Add(songName);
             lbSongVer = Cell("", 350, 112, 90, Ink); Controls.Add(lbSongVer);
             lbSongState = Cell("", 440, 112, 100, Dim); Controls.Add(lbSongState);
             // 曲库工具没装就会下载它。
@@ -287,8 +287,7 @@ namespace DaldeRia
             if (!pctChanged && now - lastTick < 150) return;   // 百分比没动就最多 6.7Hz
             if (pctChanged && now - lastTick < 60) return;     // 百分比变了也至少隔 60ms
             lastPct = pct; lastTick = now;
-            long d = done, t = total; int p = pct;
-            try { BeginInvoke(new Action(() => ShowProgress(d, t, p))); } catch { }
+            try { BeginInvoke(new Action(() => ShowProgress(done, total, pct))); } catch { }
         }
         private void ShowProgress(long done, long total, int pct)
         {
@@ -309,7 +308,7 @@ namespace DaldeRia
             lbStatus.ForeColor = Bad; lbStatus.Text = "更新失败：" + (err.Length > 0 ? err : "未知原因") + "　可重试，或点「手动下载」";
             Config.Log("软件管理更新失败：" + err);
         }
-        private void Apply2(CloudUpdateInfo info)
+        private void ApplyWithoutProgress(CloudUpdateInfo info)
         {
             try { apply(info, null); }
             catch (Exception ex) { lbStatus.Text = "升级失败：" + ex.Message; lbStatus.ForeColor = Bad; btnCheck.Enabled = true; }
@@ -320,12 +319,12 @@ namespace DaldeRia
             try
             {
                 // 找曲库工具：程序目录 / 本地应用数据目录
-                string docs = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "东西曲库同步工具");
+                string songDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "东西曲库同步工具");
                 // 新旧两种文件名都认。
-                string[] same = new string[] { System.IO.Path.Combine(Application.StartupPath, "曲库同步工具.exe"), System.IO.Path.Combine(Application.StartupPath, "曲库同步工具6.1.exe"), System.IO.Path.Combine(docs, "曲库同步工具6.1.exe"), System.IO.Path.Combine(docs, "曲库同步工具.exe") };
-                for (int i = 0; i < same.Length; i++) if (System.IO.File.Exists(same[i])) return same[i];
+                string[] candidates = new string[] { System.IO.Path.Combine(Application.StartupPath, "曲库同步工具.exe"), System.IO.Path.Combine(Application.StartupPath, "曲库同步工具6.1.exe"), System.IO.Path.Combine(songDir, "曲库同步工具6.1.exe"), System.IO.Path.Combine(songDir, "曲库同步工具.exe") };
+                for (int i = 0; i < candidates.Length; i++) if (System.IO.File.Exists(candidates[i])) return candidates[i];
                 string found = WallpaperApp.FindSongExe(Application.StartupPath);
-                if (found.Length == 0) found = WallpaperApp.FindSongExe(docs);
+                if (found.Length == 0) found = WallpaperApp.FindSongExe(songDir);
                 return found;
             }
             catch { return ""; }
