@@ -239,26 +239,26 @@ namespace DaldeRia
             headName.MouseDown += DragForm;
             Controls.Add(head);
 
-            Label t = new Label();
-            t.Text = "退出需要管理员密码";
-            t.Font = new Font("Microsoft YaHei UI", 12.5f, FontStyle.Bold);
-            t.ForeColor = Color.White;
+            Label title = new Label();
+            title.Text = "退出需要管理员密码";
+            title.Font = new Font("Microsoft YaHei UI", 12.5f, FontStyle.Bold);
+            title.ForeColor = Color.White;
             // Y values are measured from below the 34-pixel header; the loop below shifts every
             // control except the header down by 34.
-            t.SetBounds(22, 14, 380, 26);
-            Controls.Add(t);
+            title.SetBounds(22, 14, 380, 26);
+            Controls.Add(title);
 
-            Label d = new Label();
-            d.Text = "填入后台管理员账号和登录密码，验证通过后才会退出。";
-            d.ForeColor = Color.FromArgb(150, 150, 150);
-            d.SetBounds(22, 42, 378, 20);
-            Controls.Add(d);
+            Label hint = new Label();
+            hint.Text = "填入后台管理员账号和登录密码，验证通过后才会退出。";
+            hint.ForeColor = Color.FromArgb(150, 150, 150);
+            hint.SetBounds(22, 42, 378, 20);
+            Controls.Add(hint);
 
-            Label u = new Label();
-            u.Text = "账号";
-            u.ForeColor = Color.FromArgb(200, 200, 200);
-            u.SetBounds(22, 74, 44, 22);
-            Controls.Add(u);
+            Label userLabel = new Label();
+            userLabel.Text = "账号";
+            userLabel.ForeColor = Color.FromArgb(200, 200, 200);
+            userLabel.SetBounds(22, 74, 44, 22);
+            Controls.Add(userLabel);
             userBox = new TextBox();
             // The account is prefilled, so Shown moves focus to the empty password box.
             userBox.Text = "admin";
@@ -268,11 +268,11 @@ namespace DaldeRia
             userBox.BorderStyle = BorderStyle.FixedSingle;
             Controls.Add(userBox);
 
-            Label p = new Label();
-            p.Text = "密码";
-            p.ForeColor = Color.FromArgb(200, 200, 200);
-            p.SetBounds(22, 110, 44, 22);
-            Controls.Add(p);
+            Label passLabel = new Label();
+            passLabel.Text = "密码";
+            passLabel.ForeColor = Color.FromArgb(200, 200, 200);
+            passLabel.SetBounds(22, 110, 44, 22);
+            Controls.Add(passLabel);
             passBox = new TextBox();
             passBox.SetBounds(74, 108, 320, 26);
             passBox.BackColor = Color.FromArgb(28, 28, 28);
