@@ -40,7 +40,7 @@ namespace DaldeRia
                 g.FillRectangle(trackBrush, track);
             // The fill spans the interior inside the one-pixel border: at Width 102 and val 50,
             // fill is 50 pixels.
-            int fill = (int)Math.Round((double)(Width - 2) * val / 100.0);
+            int fill = (int)Math.Round((Width - 2) * val / 100.0);
             if (fill > 0)
             {
                 using (SolidBrush fillBrush = new SolidBrush(Color.FromArgb(245, 165, 36)))
